@@ -1226,7 +1226,7 @@ namespace CommandQ
 
                     if (mbnInterface != null)
                     {
-                        if (qmiObj.SetCustFeatures(mbnInterface.InterfaceID, "GPSSEL", (uint)op) == (uint)QMI.ResultStatus.SUCCESS)
+                        if (qmiObj.SetCustFeatures(mbnInterface.InterfaceID, "GPSSEL", op) == (uint)QMI.ResultStatus.SUCCESS)
                         {
                             cmdType = 0;
                             return (int)Declaration.ResultCode.SUCCESS;

@@ -11,6 +11,16 @@ namespace CommandQ
     /// </summary>
     abstract class QMI
     {
+        public enum ResultStatus : uint
+        {
+            SUCCESS = 0,
+        }
+
+        public enum OperatingMode : uint
+        {
+            QMI_DMS_OP_MODE_RESET = 4,
+        }
+
         /// <summary>
         /// The handle written to handle is what Disconnect expects later.
         /// </summary>

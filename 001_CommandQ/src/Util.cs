@@ -1212,7 +1212,7 @@ namespace CommandQ
         /// The format is chosen only by how many '.'/'_' separated fields there are: 2 = Qcn, 3 =
         /// Oem, 4 = Fwi, 7 = Fwi_CaPri. The digit widths are not checked. A null version throws.
         /// </summary>
-        private Declaration.VersionFormat GetVersionFormat(string version)
+        internal Declaration.VersionFormat GetVersionFormat(string version)
         {
             var arr = version.Split('.', '_');
 
@@ -1241,7 +1241,7 @@ namespace CommandQ
         /// result makes every "== 0", "&lt; 0" or "&gt;= 0" test in the callers false, so an
         /// unparseable version is never treated as equal, older or newer.
         /// </summary>
-        private int? VersionCompare(string curr_ver, string comp_ver, Declaration.VersionFormat format = Declaration.VersionFormat.Unknown, string carrier = null)
+        internal int? VersionCompare(string curr_ver, string comp_ver, Declaration.VersionFormat format = Declaration.VersionFormat.Unknown, string carrier = null)
         {
             Declaration.VersionFormat v1_format = Declaration.VersionFormat.Unknown;
             Declaration.VersionFormat v2_format = Declaration.VersionFormat.Unknown;

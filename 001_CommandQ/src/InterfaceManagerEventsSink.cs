@@ -1,12 +1,12 @@
 using System;
 using MbnApi;
 
-namespace ModemLogger {
+namespace CommandQ {
     /// <summary>
     /// Forwards COM interface-manager events to delegates. The delegates are held only weakly, so
     /// the owner must keep them alive itself or events silently stop arriving.
     /// </summary>
-    internal class InterfaceManagerEventsSink : IMbnInterfaceManagerEvents, IDisposable {
+    public class InterfaceManagerEventsSink : IMbnInterfaceManagerEvents, IDisposable {
         private WeakReference<OnInterfaceArrivalHandler> m_ArrivalCallback;
         private WeakReference<OnInterfaceRemovalHandler> m_RemovalCallback;
 
