@@ -63,6 +63,29 @@ static class TestEnv
         return folder;
     }
 
+    public static readonly string ModuleFile = Path.Combine(Root, "module.txt");
+
+    /// <summary>Writes the example module file, less the named sections, with lines replaced.</summary>
+    public static MbnApi.IMbnInterface Module(string[] without = null, params string[] replacements)
+    {
+        string text = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "module.txt"));
+        foreach (string section in without ?? new string[0])
+        {
+            int start = text.IndexOf(section + "\n");
+            int end = text.IndexOf("\n[", start + 1);
+            text = text.Remove(start, (end < 0 ? text.Length : end + 1) - start);
+        }
+        for (int i = 0; i < replacements.Length; i += 2)
+        {
+            text = text.Replace(replacements[i], replacements[i + 1]);
+        }
+        File.WriteAllText(ModuleFile, text);
+        File.Delete(MbnApi.SimulatedModule.StatePath);
+        File.Delete(MbnApi.SimulatedModule.FlashedPath);
+        var interfaces = new MbnApi.MbnInterfaceManager().GetInterfaces();
+        return interfaces[0];
+    }
+
     public static TaskItem Run(Declaration.Cmds cmd, object input, MbnApi.IMbnInterface mbnInterface = null)
     {
         TaskItem item = new TaskItem(mbnInterface, cmd, input, 1, 0);
