@@ -126,7 +126,7 @@ public class ModuleTests
         Assert.Equal(2, TestEnv.Run(Cmds.CMD_GET_GPS_ANTENNA, null, module).Output["Gps_Antenna"]);
 
         Assert.Equal("0000010D", TestEnv.Run(Cmds.GetUsbcomp, null, module).Output["Usbcomp"]);
-        Assert.Equal(1, TestEnv.Run(Cmds.SetUsbcomp, "00000101", module).CmdType);
+        Assert.Equal(1, TestEnv.Run(Cmds.SetUsbcomp, "70C", module).CmdType);
         Assert.Equal((int)ResultCode.COM_OPEN_FAIL, TestEnv.Run(Cmds.SetUsbcomp, "00000303", module).Result);
 
         Assert.Equal((int)ResultCode.MODEM_VALUE_VALID, TestEnv.Run(Cmds.OemGpsModeSwitching, null, module).Result);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration.Install;
 using CommandQ;
+using LogWriter;
 using System.IO;
 using System.Management;
 using System.Reflection;
@@ -124,6 +125,7 @@ namespace SyvoVo
         private List<Image_Info> allImageFiles;
         private List<string> downloadFiles;
         private NamedPipeClient pipeClient;
+        private TaskItem taskitem;
         /// <summary>
         /// These are the exact texts written to the helper's pipe. Renaming one changes what the
         /// helper receives.
