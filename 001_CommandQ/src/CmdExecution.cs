@@ -2568,15 +2568,5 @@ namespace CommandQ
             }
         }
 
-        /// <summary>
-        /// One pending MBIM AT request. reqId links the async completion to the waiting caller.
-        /// </summary>
-        class ATCommand
-        {
-            public uint reqId;
-            public string cmd;
-            public List<string> response;
-        };
-
     }
 }

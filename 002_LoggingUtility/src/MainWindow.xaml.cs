@@ -16,6 +16,7 @@ using System.Management;
 using System.Management.Automation;
 using System.Linq;
 using System.Security;
+using ModemTools.Shared;
 
 namespace LoggingUtility
 {

@@ -20,6 +20,8 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using AT_Command.Utility;
+using CommandQ;
+using command = CommandQ.ATCommand;
 
 namespace AT_Command
 {

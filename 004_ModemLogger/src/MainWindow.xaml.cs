@@ -17,6 +17,8 @@ using ModemLogger.Utility;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using MbnApi;
+using CommandQ;
+using ModemTools.Shared;
 
 namespace ModemLogger {
     public partial class MainWindow : Window {
@@ -413,7 +415,7 @@ namespace ModemLogger {
                             }
                             // Order matters: the first row of the command table goes out before
                             // the filter bytes.
-                            Utility.Cmd.SendToComPort(SetupLoggingCommand[0], 0, SetupLoggingCommand[0].Length, false);
+                            Utility.Cmd.SendToComPort(SetupLoggingCommand[0], 0, SetupLoggingCommandCount[0], false);
                             Utility.Cmd.SendToComPort(byteData, 0, byteData.Length, true);
                         }
                     } catch(Exception error) {

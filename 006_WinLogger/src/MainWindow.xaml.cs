@@ -14,6 +14,7 @@ using System.Windows.Threading;
 using System.Runtime.InteropServices;
 using System.Linq;
 using System.Windows.Markup;
+using ModemTools.Shared;
 
 namespace WinLogger
 {

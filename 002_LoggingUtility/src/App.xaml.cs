@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace LoggingUtility {
+    public partial class App : Application {
+    }
+}

@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace AT_Command {
+    public partial class App : Application {
+    }
+}

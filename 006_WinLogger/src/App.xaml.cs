@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace WinLogger {
+    public partial class App : Application {
+    }
+}
