@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using CommandQ;
 using Xunit;
@@ -104,10 +105,14 @@ public class RulesTests
         List<Cmds> completed = new List<Cmds>();
         queue.TaskItemCompleted += item => completed.Add(item.Cmd);
         string folder = TestEnv.Folder("queue");
+        // The worker waits until the three items are queued, as a batch queued at once.
+        ManualResetEventSlim queued = new ManualResetEventSlim();
+        queue.TaskItemDequeued += item => queued.Wait();
 
         queue.Enqueue(new TaskItem(Cmds.CMD_SET_USBCOMP, null, 1, 0, emptyQIfErr: false));
         queue.Enqueue(new TaskItem(Cmds.CMD_INVALID, null, 1, 0));
         queue.Enqueue(new TaskItem(Cmds.CMD_LIST_ALL_IMAGE_FILES, folder, 1, 0));
+        queued.Set();
         await queue.WaitForCompletionAsync();
 
         Assert.Equal(new List<Cmds> { Cmds.CMD_SET_USBCOMP, Cmds.CMD_INVALID }, completed);
