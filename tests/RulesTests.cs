@@ -91,7 +91,7 @@ public class RulesTests
         Assert.Equal((int)ResultCode.APP_AT_NOT_READY, notReady.Result);
         Assert.True(TestEnv.Log.Has("failed on attempt 3"));
 
-        TestEnv.Log.Lines.Clear();
+        TestEnv.Log.Clear();
         TaskItem invalid = new TaskItem(Cmds.CMD_SET_USBCOMP, null, 3, 0);
         invalid.Execute();
         Assert.Equal((int)ResultCode.INVALID_PARAM, invalid.Result);

@@ -45,17 +45,17 @@ public class ServiceTests : IDisposable
     }
 
     /// <summary>Starts the service and waits for the round's END line.</summary>
-    private void Round(int ends = 1)
+    private void Round()
     {
         service = new SyvoVo.SyvoVo();
         Declaration._logWriter = TestEnv.Log;
         typeof(SyvoVo.SyvoVo).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { new string[0] });
-        for (int i = 0; i < 300 && TestEnv.Log.Lines.ToArray().Count(l => l.Contains("= END =")) < ends; i++)
+        for (int i = 0; i < 300 && !TestEnv.Log.Has("= END ="); i++)
         {
             Thread.Sleep(100);
         }
         Thread.Sleep(300);
-        Assert.True(TestEnv.Log.Has("= END ="), string.Join("\n", TestEnv.Log.Lines));
+        Assert.True(TestEnv.Log.Has("= END ="));
     }
 
     private static string[] Flashed()
@@ -89,7 +89,7 @@ public class ServiceTests : IDisposable
         for (int i = 0; i < 50 && Notified().Length < 4; i++) Thread.Sleep(100);
 
         Assert.Equal(new[] { Oem, Mcf, Fwi }, Flashed());
-        Assert.True(new[] { "Start_Download", "Downloading", "Rebooting", "Rebooted" }.SequenceEqual(Notified()), string.Join("\n", TestEnv.Log.Lines));
+        Assert.Equal(new[] { "Start_Download", "Downloading", "Rebooting", "Rebooted" }, Notified());
         Assert.True(TestEnv.Log.Has("misMatched: False"));
         Assert.False(SimulatedModule.InBootHold);
     }

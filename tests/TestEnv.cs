@@ -36,7 +36,7 @@ static class TestEnv
             new Declaration.Hardware_ID("VID_1199&PID_90E5&MI_03", "VID_1199&PID_90E6"),
             new Declaration.Mbim_Settings(Declaration.ModelName.EM86xx, "{6427015F-579D-48F5-8C54-F43E23248078}", 1),
             new Declaration.Registry_Settings(KeyPath, Declaration.extModelName.extEM86xx));
-        Log.Lines.Clear();
+        Log.Clear();
     }
 
     /// <summary>Replaces the service's registry values with these.</summary>
@@ -136,11 +136,13 @@ static class TestEnv
 
 class MemoryLog : ILogWriter
 {
-    public readonly List<string> Lines = new List<string>();
+    private readonly List<string> Lines = new List<string>();
 
     public void DebugLog(string message) { lock (Lines) Lines.Add(message); }
     public void ErrorLog(string message) { lock (Lines) Lines.Add(message); }
     public void ExceptionLog(string message) { lock (Lines) Lines.Add(message); }
+
+    public void Clear() { lock (Lines) Lines.Clear(); }
 
     public bool Has(string text)
     {
