@@ -44,12 +44,18 @@ public class ServiceTests : IDisposable
         TestEnv.Registry(values.SelectMany(v => new[] { v.Key, v.Value }).ToArray());
     }
 
-    /// <summary>Starts the service and waits for the round's END line.</summary>
-    private void Round()
+    /// <summary>Builds the service as Main does and starts it as the service host does.</summary>
+    private void Start()
     {
         service = new SyvoVo.SyvoVo();
         Declaration._logWriter = TestEnv.Log;
         typeof(SyvoVo.SyvoVo).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { new string[0] });
+    }
+
+    /// <summary>Starts the service and waits for the round's END line.</summary>
+    private void Round()
+    {
+        Start();
         for (int i = 0; i < 300 && !TestEnv.Log.Has("= END ="); i++)
         {
             Thread.Sleep(100);
@@ -101,9 +107,7 @@ public class ServiceTests : IDisposable
         Images();
         Registry();
 
-        service = new SyvoVo.SyvoVo();
-        Declaration._logWriter = TestEnv.Log;
-        typeof(SyvoVo.SyvoVo).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { new string[0] });
+        Start();
         for (int i = 0; i < 100 && !TestEnv.Log.Has("is not match with the installer"); i++) Thread.Sleep(100);
 
         Assert.True(TestEnv.Log.Has("Current Sku in module: 1200 is not match with the installer: 1103"));
