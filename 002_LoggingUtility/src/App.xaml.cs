@@ -1,6 +1,8 @@
 using System.Windows;
 
-namespace LoggingUtility {
-    public partial class App : Application {
+namespace LoggingUtility
+{
+    public partial class App : Application
+    {
     }
 }

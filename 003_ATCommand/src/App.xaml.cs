@@ -1,6 +1,8 @@
 using System.Windows;
 
-namespace AT_Command {
-    public partial class App : Application {
+namespace AT_Command
+{
+    public partial class App : Application
+    {
     }
 }

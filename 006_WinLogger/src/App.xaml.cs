@@ -1,6 +1,8 @@
 using System.Windows;
 
-namespace WinLogger {
-    public partial class App : Application {
+namespace WinLogger
+{
+    public partial class App : Application
+    {
     }
 }
