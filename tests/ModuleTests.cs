@@ -186,6 +186,14 @@ public class ModuleTests
         module = TestEnv.Module(NoQmi, "[at at!boothold]", "[at at!unused]");
         TaskItem noHold = TestEnv.Run(Cmds.CheckMd5, new List<string> { fwi }, module);
         Assert.Equal(Cmds.FastBootFlashing, noHold.Output["Combo_Command"]);
+
+        // A fastboot that cannot run is a failed readiness step, not one to retry.
+        Settings settings = Declaration._settings;
+        Declaration._settings = new Settings(new Fastboot_Settings(Path.Combine(folder, "none.exe")), settings.Hwid, settings.Mbim, settings.Registry);
+        module = TestEnv.Module();
+        TaskItem noFastboot = TestEnv.Run(Cmds.CheckMd5, new List<string> { fwi }, module);
+        Assert.Equal((int)ResultCode.FAIL, noFastboot.Result);
+        Assert.Equal(Cmds.CMD_FASTBOOT_IS_READY, noFastboot.Output["Combo_Command"]);
     }
 
     [Fact]

@@ -96,6 +96,12 @@ public class RulesTests
         invalid.Execute();
         Assert.Equal((int)ResultCode.INVALID_PARAM, invalid.Result);
         Assert.False(TestEnv.Log.Has("failed on attempt"));
+
+        // A command that throws on every attempt is a failure.
+        TaskItem throwing = new TaskItem(Cmds.CMD_QMI_IS_CONNECT, null, 2, 0);
+        throwing.Execute();
+        Assert.Equal((int)ResultCode.FAIL, throwing.Result);
+        Assert.True(TestEnv.Log.Has("failed on attempt 2"));
     }
 
     [Fact]
@@ -122,5 +128,46 @@ public class RulesTests
         await queue.WaitForCompletionAsync();
         Assert.True(queue.AllTasksProcessed);
         Assert.Equal(Cmds.CMD_LIST_ALL_IMAGE_FILES, completed[2]);
+    }
+
+    [Fact]
+    public async Task OneWorkerRunsOnThroughAnOutsideClearAndAThrowingHandler()
+    {
+        ObservableQueue queue = new ObservableQueue();
+        string folder = TestEnv.Folder("worker");
+        int running = 0, most = 0;
+        List<Cmds> completed = new List<Cmds>();
+        ManualResetEventSlim started = new ManualResetEventSlim();
+        ManualResetEventSlim release = new ManualResetEventSlim();
+        queue.TaskItemDequeued += item =>
+        {
+            most = System.Math.Max(most, Interlocked.Increment(ref running));
+            started.Set();
+            release.Wait();
+        };
+        queue.TaskItemCompleted += item =>
+        {
+            Interlocked.Decrement(ref running);
+            lock (completed) completed.Add(item.Cmd);
+        };
+
+        // A clear from outside while an item runs, then a new item: it waits for the first.
+        queue.Enqueue(new TaskItem(Cmds.CMD_LIST_ALL_IMAGE_FILES, folder, 1, 0));
+        started.Wait();
+        queue.ClearQueue();
+        queue.Enqueue(new TaskItem(Cmds.CMD_PARSE_IMAGES, new List<string>(), 1, 0));
+        Task done = queue.WaitForCompletionAsync();
+        Thread.Sleep(300);
+        release.Set();
+        await done;
+        Assert.Equal(1, most);
+        Assert.Equal(new List<Cmds> { Cmds.CMD_LIST_ALL_IMAGE_FILES, Cmds.CMD_PARSE_IMAGES }, completed);
+
+        // A handler that throws leaves the queue working.
+        queue.TaskItemCompleted += item => { if (item.Cmd == Cmds.CMD_PARSE_IMAGES) throw new System.InvalidOperationException("handler"); };
+        queue.Enqueue(new TaskItem(Cmds.CMD_PARSE_IMAGES, new List<string>(), 1, 0));
+        queue.Enqueue(new TaskItem(Cmds.CMD_LIST_ALL_IMAGE_FILES, folder, 1, 0));
+        Assert.True(queue.WaitForCompletionAsync().Wait(5000));
+        Assert.Equal(Cmds.CMD_LIST_ALL_IMAGE_FILES, completed[3]);
     }
 }

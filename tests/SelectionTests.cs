@@ -113,4 +113,19 @@ public class SelectionTests
         Assert.Empty((List<string>)item.Output["Proper_CaFw_File"]);
         Assert.Equal(MatchedFound.No_Found, item.Output["Match_Found"]);
     }
+
+    [Fact]
+    public void ACarrierImageWithoutACapriVersionIsStillACandidate()
+    {
+        string folder = TestEnv.Folder("nocapri");
+        string mcf = TestEnv.Image(folder, "att.mcf", carriers: new[] { "01.08.00.00_ATT" });
+        string fwi = TestEnv.Image(folder, "fw.fwi", fwi: new[] { "01.08.00.00" });
+        TestEnv.Image(folder, "att.sop", fwi: new[] { "01.06.00.00" }, carriers: new[] { "01.06.00.00_ATT" });
+        TestEnv.Registry("AutoSimMatched", 1, "ATT", "01.08.00.00");
+
+        TaskItem item = ProperCaFw(folder, new List<Carrier_Pri_Version>(), OldSlot);
+
+        Assert.Equal(0, item.Result);
+        Assert.Equal(new[] { mcf, fwi }, (List<string>)item.Output["Proper_CaFw_File"]);
+    }
 }

@@ -1123,10 +1123,8 @@ namespace CommandQ
                                     string gps_ant_ssh = strRet_ssh.Find(s => s.Contains("GPSSEL"));
                                     if (!string.IsNullOrEmpty(gps_ant_ssh))
                                     {
-                                        // The value after GPSSEL is read as hexadecimal. The MBIM
-                                        // path stores an int, while the serial path below stores a
-                                        // byte, so the boxed type in output depends on the
-                                        // transport.
+                                        // The value after GPSSEL is read as hexadecimal and stored
+                                        // as an int on every path.
                                         if (int.TryParse(gps_ant_ssh.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries)[1], NumberStyles.HexNumber, null, out int gpsAntenna))
                                         {
                                             output["Gps_Antenna"] = gpsAntenna;
@@ -1143,7 +1141,7 @@ namespace CommandQ
                                     {
                                         // A missing GPSSEL line counts as antenna setting 0, not
                                         // as an error.
-                                        output["Gps_Antenna"] = (byte)0;
+                                        output["Gps_Antenna"] = 0;
                                         cmdType = 1;
                                         return (int)Declaration.ResultCode.SUCCESS;
                                     }
@@ -1188,7 +1186,7 @@ namespace CommandQ
                                 string gps_ant_com = strRetSerial.Find(s => s.Contains("GPSSEL"));
                                 if (!string.IsNullOrEmpty(gps_ant_com))
                                 {
-                                    if (byte.TryParse(gps_ant_com.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries)[1], NumberStyles.HexNumber, null, out byte gpsAntenna))
+                                    if (int.TryParse(gps_ant_com.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries)[1], NumberStyles.HexNumber, null, out int gpsAntenna))
                                     {
                                         output["Gps_Antenna"] = gpsAntenna;
                                         cmdType = 2;
@@ -2125,8 +2123,7 @@ namespace CommandQ
                         {
                             int result_bootholdCount = executeCmd(mbnInterface, Declaration.Cmds.CMD_FASTBOOT_IS_READY, null, out dummy_type_ssh, out dummay_out_carrier);
                             // Only codes from -40 to -30 count as "not ready yet" and are retried.
-                            // Any other code leaves the loop and reads Fastboot_Is_Ready, which
-                            // throws KeyNotFoundException if that call failed.
+                            // Any other failure ends the combo at this step.
                             if (result_bootholdCount <= -30 && result_bootholdCount >= -40)
                             {
                                 bootholdCount += 1;
@@ -2138,6 +2135,11 @@ namespace CommandQ
                                     return (int)Declaration.ResultCode.FAIL;
                                 }
                                 Task.Delay(2000).Wait();
+                            }
+                            else if (result_bootholdCount != 0)
+                            {
+                                output["Combo_Command"] = Declaration.Cmds.CMD_FASTBOOT_IS_READY;
+                                return (int)Declaration.ResultCode.FAIL;
                             }
                             else
                             {
@@ -2258,6 +2260,7 @@ namespace CommandQ
         /// </summary>
         private void DoATCommand(IMbnInterface mbnInterface, object data)
         {
+            DeviceServicesEventsSink deviceServiceEventSink = null;
             try
             {
 
@@ -2273,7 +2276,7 @@ namespace CommandQ
                 // The sink ties the three callbacks below to the device services events. It must
                 // exist before OpenCommandSession or QueryCommand, or their completions are never
                 // seen.
-                DeviceServicesEventsSink deviceServiceEventSink = new DeviceServicesEventsSink(openCommandSessionCompleteHandler,
+                deviceServiceEventSink = new DeviceServicesEventsSink(openCommandSessionCompleteHandler,
                                                                                                       closeCommandSessionCompleteHandler,
                                                                                                       queryCommandCompleteHandler,
                                                                                                       GetMbnDeviceServicesEventsConnectionPoint());
@@ -2337,6 +2340,7 @@ namespace CommandQ
             {
                 Declaration._logWriter.ExceptionLog((data as string) + " in DoATCommand exception: " + ex.Message);
                 Declaration._logWriter.ExceptionLog((data as string) + " in DoATCommand exception: " + ex.StackTrace);
+                deviceServiceEventSink?.Dispose();
             }
         }
 
@@ -2365,8 +2369,9 @@ namespace CommandQ
                     serialPort.Handshake = Handshake.None;
                     serialPort.RtsEnable = true;
 
-                    // Runs on a SerialPort thread, while retStr is read on the task thread. The
-                    // OK/ERROR check below ends the wait as soon as a terminator line is seen.
+                    // Runs on a SerialPort thread, so retStr is only written under its lock, and the
+                    // caller gets a copy. The OK/ERROR check below ends the wait as soon as a
+                    // terminator line is seen.
                     serialPort.DataReceived += (sender, e) =>
                     {
                         Declaration._logWriter.DebugLog("SerialPort.DataReceived:");
@@ -2381,7 +2386,7 @@ namespace CommandQ
                                 // ReadTimeout passes. A partial line therefore holds this handler
                                 // until then.
                                 string indata_ssh = sp_ssh.ReadLine();
-                                retStr.Add(indata_ssh.TrimEnd('\r', ' '));
+                                lock (retStr) retStr.Add(indata_ssh.TrimEnd('\r', ' '));
                                 Declaration._logWriter.DebugLog("DataReceived: " + indata_ssh.TrimEnd('\r', ' '));
                             }
 
@@ -2395,7 +2400,7 @@ namespace CommandQ
                         catch (Exception ex)
                         {
                             Declaration._logWriter.ExceptionLog(ex.Message ?? "");
-                            retStr.Add("Received error");
+                            lock (retStr) retStr.Add("Received error");
                             waitHandle.Set();
                         }
 
@@ -2419,7 +2424,7 @@ namespace CommandQ
                 catch (Exception ex)
                 {
                     Declaration._logWriter.ExceptionLog(ex.Message ?? "");
-                    retStr.Add("Cannot open " + comPort);
+                    lock (retStr) retStr.Add("Cannot open " + comPort);
                 }
 
                 try
@@ -2432,10 +2437,10 @@ namespace CommandQ
                 catch (Exception ex)
                 {
                     Declaration._logWriter.ExceptionLog(ex.Message ?? "");
-                    retStr.Add("Cannot close " + comPort);
+                    lock (retStr) retStr.Add("Cannot close " + comPort);
                 }
 
-                return retStr;
+                lock (retStr) return new List<string>(retStr);
             }).Result;
         }
 

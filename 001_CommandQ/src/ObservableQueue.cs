@@ -36,12 +36,16 @@ namespace CommandQ
                 _queue.Enqueue(item);
                 TaskItemEnqueued?.Invoke(item);
 
+                // A fresh completion source per run, or after a clear completed the current one,
+                // so waiters from a finished run are not tied to the new items.
+                if (_completionSource == null || _completionSource.Task.IsCompleted)
+                {
+                    _completionSource = new TaskCompletionSource<bool>();
+                }
+
                 if (!_isProcessing)
                 {
                     _isProcessing = true;
-                    // A fresh completion source per run, so waiters from a finished run are not
-                    // tied to the new one.
-                    _completionSource = new TaskCompletionSource<bool>();
                     Task.Run(() => ProcessQueue());
                 }
             }
@@ -73,8 +77,8 @@ namespace CommandQ
 
                 try
                 {
-                    // Events run on the worker thread outside the lock; a handler that throws ends
-                    // this worker.
+                    // Events run on the worker thread outside the lock; a handler that throws is
+                    // logged and the worker goes on with the next item.
                     TaskItemDequeued?.Invoke(item);
                     item.Execute(); // Execute the task item
                     TaskItemCompleted?.Invoke(item);
@@ -85,11 +89,19 @@ namespace CommandQ
                         // Clear the queue if the task fails and EmptyQIfErr is true
                         _logWriter.DebugLog($"Task \"{item.Cmd}\" failed. Clearing the queue...");
                         AllTasksProcessed = false;
-                        // Clearing also completes the current waiters and marks the queue idle, so
-                        // the next Enqueue starts a new worker.
-                        ClearQueue();
+                        // Clearing also completes the current waiters; this worker then marks the
+                        // queue idle, so the next Enqueue starts a new worker.
+                        lock (_lock)
+                        {
+                            ClearQueue();
+                            _isProcessing = false;
+                        }
                         break; // Exit the processing loop
                     }
+                }
+                catch (Exception ex)
+                {
+                    _logWriter.ExceptionLog($"Task \"{item.Cmd}\" event handler failed. Exception: {ex.Message}");
                 }
                 finally
                 {
@@ -110,9 +122,9 @@ namespace CommandQ
             {
                 _queue.Clear();
                 // Forces the count to zero, so the finally block's decrement is guarded against
-                // going negative.
+                // going negative. A worker still running its item stays the only worker, and
+                // marks the queue idle when it finds the queue empty.
                 _activeTasks = 0;
-                _isProcessing = false;
                 _completionSource?.TrySetResult(true);
             }
         }

@@ -109,8 +109,10 @@ namespace CommandQ
                 }
                 catch (Exception ex)
                 {
-                    // An exception counts as an attempt just like a retryable result, but Result
-                    // and Output keep whatever the last completed call set.
+                    // An exception counts as an attempt just like a retryable result, and fails
+                    // the item unless a later attempt succeeds; Output keeps whatever the last
+                    // completed call set.
+                    Result = (int)ResultCode.FAIL;
                     retry++;
                     _logWriter.ExceptionLog($"Task \"{Cmd}\" failed on attempt {retry}. Exception: {ex.Message}");
                     if (retry < RetryCnt)

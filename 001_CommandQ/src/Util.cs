@@ -23,15 +23,17 @@ namespace CommandQ
             // Backslashes and single quotes are escaped so the id fits inside the WQL string
             // literal.
             string selectcmd = @"SELECT AttachedTo FROM Win32_POTSModem WHERE DeviceID LIKE '%" + (Declaration._settings.Hwid.ModemDeviceId ?? "").Replace("\\", "\\\\").Replace("'", "\\'") + "%'";
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(selectcmd);
-
-            foreach (ManagementObject queryObj in searcher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(selectcmd))
+            using (ManagementObjectCollection modems = searcher.Get())
             {
-                // AttachedTo is expected as "COMn". A null AttachedTo throws, and a value shorter
-                // than three characters makes Substring throw.
-                if (UInt32.TryParse(queryObj.GetPropertyValue("AttachedTo").ToString().Substring("COM".Length), out modemPort))
+                foreach (ManagementObject queryObj in modems)
                 {
-                    return modemPort;
+                    // AttachedTo is expected as "COMn". A null AttachedTo throws, and a value shorter
+                    // than three characters makes Substring throw.
+                    if (UInt32.TryParse(queryObj.GetPropertyValue("AttachedTo").ToString().Substring("COM".Length), out modemPort))
+                    {
+                        return modemPort;
+                    }
                 }
             }
             return modemPort;
@@ -39,7 +41,8 @@ namespace CommandQ
 
         /// <summary>
         /// Reads lines of "mcc,mnc,carrier". A line whose first field is "MCC" is taken as a header
-        /// and skipped. Lines with fewer than three fields throw IndexOutOfRangeException.
+        /// and skipped. Lines with fewer than three fields throw IndexOutOfRangeException, after the
+        /// file is closed.
         /// </summary>
         public List<Declaration.Mcc_Mnc_Carrier> LoadMccMncTable(string csvPath)
         {
@@ -50,25 +53,24 @@ namespace CommandQ
                 // item is created once and reused. This is correct only if Mcc_Mnc_Carrier is a
                 // struct, so that Add stores a copy.
                 Declaration.Mcc_Mnc_Carrier item = new Declaration.Mcc_Mnc_Carrier();
-                StreamReader reader = new StreamReader(File.OpenRead(csvPath));
-
-                while (!reader.EndOfStream)
+                using (StreamReader reader = new StreamReader(File.OpenRead(csvPath)))
                 {
-                    var line = reader.ReadLine();
-
-                    var values = line.Split(',');
-
-                    if (values[0].CompareTo("MCC") != 0)
+                    while (!reader.EndOfStream)
                     {
-                        item.mcc = values[0];
-                        item.mnc = values[1];
-                        item.carrier = values[2];
+                        var line = reader.ReadLine();
 
-                        mcc_mnc_list.Add(item);
+                        var values = line.Split(',');
+
+                        if (values[0].CompareTo("MCC") != 0)
+                        {
+                            item.mcc = values[0];
+                            item.mnc = values[1];
+                            item.carrier = values[2];
+
+                            mcc_mnc_list.Add(item);
+                        }
                     }
                 }
-
-                reader.Close();
             }
             else
             {
@@ -381,13 +383,15 @@ namespace CommandQ
                     throw new ArgumentException("Query \"preferred version\", carrier must be provided.");
             }
 
+            RegistryKey regkOpen = null;
+            RegistryKey regkRead = null;
             try
             {
                 // The view follows the OS bitness, so a 32-bit process on 64-bit Windows still
                 // reads the 64-bit hive.
-                RegistryKey regkOpen = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
+                regkOpen = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
 
-                RegistryKey regkRead = regkOpen.OpenSubKey(Declaration._settings.Registry.KeyPath ?? "");
+                regkRead = regkOpen.OpenSubKey(Declaration._settings.Registry.KeyPath ?? "");
 
                 switch (regkey)
                 {
@@ -506,6 +510,11 @@ namespace CommandQ
                 Declaration._logWriter.ExceptionLog(ex.StackTrace ?? "");
 
                 return null;
+            }
+            finally
+            {
+                regkRead?.Close();
+                regkOpen?.Close();
             }
         }
 
@@ -812,7 +821,8 @@ namespace CommandQ
                             version_in_file_info.ca_weighted = 0;
 
                             string[] main_version = mcf_carrier.version.Split('.');
-                            string[] capri_version = mcf_carrier.capri_version.Split('.', '_');
+                            // A two-part carrier string has no capri version; it weighs as 000.000_000.
+                            string[] capri_version = (string.IsNullOrEmpty(mcf_carrier.capri_version) ? "000.000_000" : mcf_carrier.capri_version).Split('.', '_');
 
                             if (model_name.CompareTo("EM7590") == 0 || model_name.CompareTo("EM7595") == 0)
                             {
@@ -919,7 +929,8 @@ namespace CommandQ
                             version_in_file_info.ca_weighted = 0;
 
                             string[] main_version = sop_carrier.version.Split('.');
-                            string[] capri_version = sop_carrier.capri_version.Split('.', '_');
+                            // A two-part carrier string has no capri version; it weighs as 000.000_000.
+                            string[] capri_version = (string.IsNullOrEmpty(sop_carrier.capri_version) ? "000.000_000" : sop_carrier.capri_version).Split('.', '_');
 
                             if (model_name.CompareTo("EM7590") == 0 || model_name.CompareTo("EM7595") == 0)
                             {

@@ -12,7 +12,7 @@ using MbnApi;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private static readonly Regex Select = new Regex(@"^\s*SELECT\s+(?<props>.+?)\s+FROM\s+(?<cls>\w+)(\s+WHERE\s+(?<where>.+))?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private static readonly Regex Condition = new Regex(@"^\s*(?<prop>\w+)\s*(?<op>LIKE|!=|<>|=)\s*(?<value>'(?:[^'\\]|\\.)*'|\S+)\s*", RegexOptions.IgnoreCase);
@@ -26,6 +26,11 @@ namespace System.Management
         public ManagementObjectSearcher(string scope, string queryString)
         {
             query = queryString;
+        }
+
+        // The stand-in holds no WMI handles, so disposing releases nothing.
+        public void Dispose()
+        {
         }
 
         public ManagementObjectCollection Get()
@@ -130,7 +135,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable<ManagementBaseObject>
+    public class ManagementObjectCollection : IEnumerable<ManagementBaseObject>, IDisposable
     {
         private readonly List<ManagementObject> objects;
 
@@ -152,6 +157,10 @@ namespace System.Management
         IEnumerator IEnumerable.GetEnumerator()
         {
             return GetEnumerator();
+        }
+
+        public void Dispose()
+        {
         }
     }
 
