@@ -286,8 +286,8 @@ namespace LoggingUtility
             File.Delete(txtPath.Text);
 
             // The filter date is read here, before the 1970 lower bound below is applied to the
-            // picker.
-            DateTime dateTime = (DateTime)dpDate.SelectedDate;
+            // picker. A cleared picker sets no date limit, so the filter starts at that bound.
+            DateTime dateTime = dpDate.SelectedDate ?? new DateTime(1970, 1, 1);
             try
             {
                 // Dates before 1970-01-01 are set to that date on the picker, and the summary line
@@ -871,7 +871,10 @@ namespace LoggingUtility
                             vs.Add(string.Empty);
                             logPath = Path.Combine(Path.GetTempPath(), subKeyName + ".reg.txt");
                             logPaths.Add(logPath);
-                            TraverseRegistry(nfRK.OpenSubKey(subKeyName), ref vs);
+                            using (var serviceKey = nfRK.OpenSubKey(subKeyName))
+                            {
+                                TraverseRegistry(serviceKey, ref vs);
+                            }
                             Thread.Sleep(10);
 
                             _vs.Add("OnProgress - from " + logPath + " to " + zipPath + "\\Driver Settings");
@@ -880,6 +883,7 @@ namespace LoggingUtility
                             Thread.Sleep(50);
                         }
                     }
+                    nfRK.Close();
 
                     Dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() => { tbStatus.Text = "Compressing driver settings log to ZIP..."; }));
                     Util.ZipFiles(logPaths, zipPath, "Driver Settings");
@@ -1155,6 +1159,7 @@ namespace LoggingUtility
                         // Retry with the basic attributes only if the detailed ones cannot be read
                         if (printProcessAttr(process, true, ref vs) != 0)
                         { printProcessAttr(process, false, ref vs); }
+                        process.Dispose();
                     }
                     Thread.Sleep(10);
                     Util.WriteLog(logPath, vs);
@@ -1373,6 +1378,7 @@ namespace LoggingUtility
                     Thread.Sleep(10);
 
                     vs.Clear();
+                    log.Dispose();
                     log = new EventLog("Application");
                     Console.WriteLine("Application Event Log");
                     Console.WriteLine(string.Empty);
@@ -1389,6 +1395,7 @@ namespace LoggingUtility
                         }
                     }
                     Util.WriteLog(appLogPath, vs);
+                    log.Dispose();
 
                     Dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() => { tbStatus.Text = "Writing application event log to file..."; }));
                     Thread.Sleep(300);
