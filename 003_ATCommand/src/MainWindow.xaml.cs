@@ -478,7 +478,9 @@ namespace AT_Command
             }
             Console.WriteLine("strCmd = " + strCmd);
             // "a/" before any command has succeeded leaves repeatCmd empty, so nothing is sent.
-            if (string.IsNullOrEmpty(strCmd))
+            // Nor is anything sent while AT input is off (no module or no command session), which
+            // also stops the quick-command buttons that fill the box from code.
+            if (string.IsNullOrEmpty(strCmd) || txtSingleCmd.IsReadOnly)
                 return;
 
             // One log file per day, e.g. "<folder>\MBIMAT 2024-01-31.txt"; the name is taken when
@@ -557,12 +559,13 @@ namespace AT_Command
                         }
                         txtResult.ScrollToEnd();
                     }
-                    // The buffered entries are appended to the day's file off the UI thread and
-                    // the buffer is cleared after the write finishes.
+                    // The buffered entries are handed to a write of the day's file off the UI thread,
+                    // and the buffer is cleared here, before the next command adds to it.
+                    List<string> entries = new List<string>(retStr);
+                    retStr.Clear();
                     Task.Run(async () =>
                     {
-                        await WriteFile.WriteFileAsync(_fileName, retStr);
-                        retStr.Clear();
+                        await WriteFile.WriteFileAsync(_fileName, entries);
                     });
                 }));
             });
@@ -580,6 +583,9 @@ namespace AT_Command
             List<string> lines = new List<string>();
             int msTime = 0;
             Console.WriteLine("Execute");
+            // No script runs while AT input is off (no module or no command session).
+            if (txtSingleCmd.IsReadOnly)
+                return;
             _fileName = txtLogFolder.Text + @"\MBIMAT " + DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
             btnExecute.IsEnabled = false;
             btnPause.IsEnabled = true;
@@ -616,21 +622,23 @@ namespace AT_Command
                     // top until stopped.
                     if (line.Equals("loop", StringComparison.OrdinalIgnoreCase))
                     {
-                        // Only the underlying stream is rewound; lines the reader has already
-                        // buffered may still be read before the restart.
+                        // The stream is rewound and the reader's buffer dropped, so the next line
+                        // read is the first.
                         file.BaseStream.Position = 0;
+                        file.DiscardBufferedData();
                     }
                     else
                     {
+                        // The dispatcher runs the echo later at idle priority, so it gets its own
+                        // copy of the line.
+                        string sentLine = line;
                         Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(() =>
                         {
                             string strTime;
                             strTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff");
-                            // The closure reads the shared variable line when the dispatcher runs
-                            // it at idle priority, so the echoed text can belong to a later line.
-                            WriteLog(Brushes.Blue, ">>" + Environment.NewLine + line + Environment.NewLine);
+                            WriteLog(Brushes.Blue, ">>" + Environment.NewLine + sentLine + Environment.NewLine);
                             txtResult.ScrollToEnd();
-                            retStr.Add("[" + strTime + "] >>" + Environment.NewLine + line + Environment.NewLine);
+                            retStr.Add("[" + strTime + "] >>" + Environment.NewLine + sentLine + Environment.NewLine);
                         }));
                         uint m_MaxReadTransferSize = m_MbnDeviceServicesContext.MaxCommandSize;
                         byte[] queryData = new byte[m_MaxReadTransferSize];
@@ -681,10 +689,11 @@ namespace AT_Command
                                     }
                                     txtResult.ScrollToEnd();
                                 }
+                                List<string> entries = new List<string>(retStr);
+                                retStr.Clear();
                                 Task.Run(async () =>
                                 {
-                                    await WriteFile.WriteFileAsync(_fileName, retStr);
-                                    retStr.Clear();
+                                    await WriteFile.WriteFileAsync(_fileName, entries);
                                 });
                             }
                         }));
@@ -708,10 +717,9 @@ namespace AT_Command
             Regex regex = new Regex("[^0-9]+");
             e.Handled = regex.IsMatch(e.Text);
             if (e.Handled) return;
-            // Rejects a keystroke if the resulting text would exceed 10000, so the interval stays
-            // within 0..10000 ms when typed. Input that is not typed (e.g. paste) is not checked
-            // here.
-            if (int.Parse((sender as TextBox).Text + e.Text) > 10000)
+            // Rejects a keystroke if the resulting text would exceed 10000 or is no number (after a
+            // paste, which is not checked here), so the interval stays within 0..10000 ms when typed.
+            if (!int.TryParse((sender as TextBox).Text + e.Text, out int interval) || interval > 10000)
             {
                 e.Handled = true;
             }
@@ -735,13 +743,14 @@ namespace AT_Command
             Console.WriteLine("Thread resuming ");
         }
         /// <summary>
-        /// Cancellation is checked only after the pause gate, so a paused script must be resumed
-        /// before it stops.
+        /// Cancellation is checked only after the pause gate, so a paused script is resumed to
+        /// see it and stop.
         /// </summary>
         public void Stop()
         {
             Console.WriteLine("Thread Stopped ");
             cts.Cancel();
+            Resume();
             btnExecute.IsEnabled = true;
             btnPause.IsEnabled = false;
             btnStop.IsEnabled = false;
@@ -855,12 +864,12 @@ namespace AT_Command
                 IMbnInterface[] interfaceList = m_MbnInterfaceManager.GetInterfaces();
                 foreach (IMbnInterface m_MbnInterface in interfaceList)
                 {
-                    // The WMI result is not used to filter: the first interface returned by the
-                    // manager is always taken, and null only when there are none or the call
-                    // throws.
+                    // The first interface that WMI matches to the module's adapter is taken, as on
+                    // arrival; null when none matches or the call throws.
                     ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\StandardCimv2", "SELECT InterfaceDescription FROM MSFT_NetAdapter WHERE MediaConnectState != 0 AND PnPDeviceID LIKE '%VID_1199&PID_90E5%' AND InterfaceGuid = '" + m_MbnInterface.InterfaceID + "'");
                     int result = searcher.Get().Count;
-                    return m_MbnInterface;
+                    if (result > 0)
+                        return m_MbnInterface;
                 }
             }
             catch (Exception e)
@@ -994,11 +1003,13 @@ namespace AT_Command
             Console.WriteLine(Encoding.ASCII.GetString((byte[])deviceServiceData));
 
             List<string> ret = new List<string>();
-            // A completion is matched only against the oldest queued command; if the request ids
-            // differ or status is not success, the response is set to an empty list, which the
-            // senders show as "No response". Peek throws if the queue is empty, e.g. a completion
-            // arriving after the sender already dequeued on timeout.
-            if (status == MBN_SUCCESS && requestId == commands.Peek().reqId)
+            // A completion is matched only against the oldest queued command. One for another
+            // request, e.g. a command whose sender already gave up after its timeout, is dropped.
+            // A status other than success sets an empty list, which the sender shows as "No
+            // response".
+            if (commands.Count == 0 || requestId != commands.Peek().reqId)
+                return;
+            if (status == MBN_SUCCESS)
             {
                 // The reply is split on carriage returns and each piece has line feeds trimmed, so
                 // "\r\nOK\r\n" yields "", "OK". Collection stops at the first exact "OK" or
@@ -1016,8 +1027,7 @@ namespace AT_Command
                     ret.Add(z);
                 }
             }
-            // The response is attached even when it did not match, and the waiting sender is
-            // released either way; the sender dequeues this same entry after WaitOne returns.
+            // The sender dequeues this same entry after WaitOne returns.
             commands.Peek().response = ret;
             waitHandle.Set();
         }
@@ -1099,10 +1109,10 @@ namespace AT_Command
                 scrollViewer.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
             }
 
-            // ActualWidth and ActualHeight may still reflect the size before the change, since
-            // layout has not yet rerun.
-            double width = this.ActualWidth;
-            double height = this.ActualHeight;
+            // The size just set is used, since ActualWidth and ActualHeight keep the size before
+            // the change until layout reruns.
+            double width = this.Width;
+            double height = this.Height;
             this.Left = (SystemParameters.WorkArea.Width - width) / 2 + SystemParameters.WorkArea.Left;
             this.Top = (SystemParameters.WorkArea.Height - height) / 2 + SystemParameters.WorkArea.Top;
         }
