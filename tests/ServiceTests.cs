@@ -78,7 +78,6 @@ public class ServiceTests : IDisposable
     {
         if (service != null)
         {
-            typeof(SyvoVo.SyvoVo).GetMethod("DeRegisterForNotifications", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
             typeof(SyvoVo.SyvoVo).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
         }
     }
@@ -158,6 +157,22 @@ public class ServiceTests : IDisposable
         Round();
 
         Assert.True(TestEnv.Log.Has("Current version is newer than preferred. Not allow downgrade."));
+        Assert.Empty(Flashed());
+    }
+
+    [Fact]
+    public void RegistryValuesThatCannotBeReadStopTheRound()
+    {
+        TestEnv.Module();
+        Images();
+        // A DWORD setting given as text cannot be read.
+        Registry("DownGrade", "1");
+
+        Start();
+        for (int i = 0; i < 100 && !TestEnv.Log.Has("Cannot get registry key"); i++) Thread.Sleep(100);
+        Thread.Sleep(500);
+
+        Assert.True(TestEnv.Log.Has("Cannot get registry key. Stop image switch."));
         Assert.Empty(Flashed());
     }
 }

@@ -213,6 +213,8 @@ namespace SyvoVo
         protected override void OnStart(string[] args)
         {
             Declaration._logWriter.DebugLog("In OnStart.");
+            // A start after a stop registers again for the MBN events the stop released.
+            RegisterForNotifications();
 
             // dwServiceType and dwControlsAccepted stay 0. The 100000 ms hint covers the module
             // probe and notifier launch before Running is reported.
@@ -228,7 +230,8 @@ namespace SyvoVo
                 switchState = SwitchState.Checking;
                 object objInterface;
                 ModuleMode moduleMode = util.GetModuleMode(out objInterface);
-                if (moduleMode == ModuleMode.NoModule)
+                // A module in RmNet mode is treated like no module.
+                if (moduleMode == ModuleMode.NoModule || moduleMode == ModuleMode.RmNet)
                 {
                     Declaration._logWriter.DebugLog("No EM8695 interfaces.");
                     switchState = SwitchState.None;
@@ -279,7 +282,7 @@ namespace SyvoVo
                     switchState = SwitchState.Checking;
                     object objInterface;
                     ModuleMode moduleMode = util.GetModuleMode(out objInterface);
-                    if (moduleMode == ModuleMode.NoModule)
+                    if (moduleMode == ModuleMode.NoModule || moduleMode == ModuleMode.RmNet)
                     {
                         Declaration._logWriter.DebugLog("No EM8695 interfaces.");
                         switchState = SwitchState.None;
@@ -317,6 +320,7 @@ namespace SyvoVo
         protected override void OnStop()
         {
             Declaration._logWriter.DebugLog("OnStop()");
+            DeRegisterForNotifications();
 
             // close notifier if it is detected.
             util.KillProcess(notifierName);
@@ -974,8 +978,16 @@ namespace SyvoVo
             queue.Enqueue(taskitem2);
             await queue.WaitForCompletionAsync();
 
-            // regSkuId is only assigned by the GetRegKeys handler, so this relies on that result
-            // carrying skuId. An empty list means any module SKU is accepted.
+            // Without the registry values, regSkuId among them, the round is abandoned too.
+            if (queue.AllTasksProcessed == false)
+            {
+                Declaration._logWriter.ErrorLog("Cannot get registry key. Stop image switch.");
+                switchState = SwitchState.None;
+                return;
+            }
+
+            // regSkuId is only assigned by the GetRegKeys handler. An empty list means any module
+            // SKU is accepted.
             if (regSkuId.Count() != 0)
             {
                 Boolean isGoodSku = false;
@@ -1505,7 +1517,7 @@ namespace SyvoVo
                 }
             }
 
-            // Any exception while probing the module is dropped, leaving the state unchanged.
+            // An exception while probing the module is logged, leaving the state unchanged.
             try
             {
                 object objInterface;
@@ -1552,8 +1564,9 @@ namespace SyvoVo
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Declaration._logWriter.ExceptionLog(ex.Message);
             }
         }
         #endregion
