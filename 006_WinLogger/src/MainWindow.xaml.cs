@@ -423,10 +423,10 @@ namespace WinLogger
                     // result and on screen.
                     if (!String.IsNullOrEmpty(data) && (data.CompareTo(Environment.NewLine) != 0))
                     {
-                        // Both handlers can run at the same time on thread-pool threads and add to
-                        // this one non-thread-safe list, so line order between the two streams is
-                        // not guaranteed.
-                        retStr.Add(data);
+                        // Both handlers can run at the same time on thread-pool threads, so they
+                        // add to this one list under its lock; line order between the two streams
+                        // is not guaranteed.
+                        lock (retStr) retStr.Add(data);
 
                         this.Dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() =>
                         {
@@ -442,7 +442,7 @@ namespace WinLogger
 
                     if (!String.IsNullOrEmpty(data) && (data.CompareTo(Environment.NewLine) != 0))
                     {
-                        retStr.Add(data);
+                        lock (retStr) retStr.Add(data);
 
                         this.Dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() =>
                         {
