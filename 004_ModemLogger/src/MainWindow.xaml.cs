@@ -419,9 +419,17 @@ namespace ModemLogger {
                             Utility.Cmd.SendToComPort(byteData, 0, byteData.Length, true);
                         }
                     } catch(Exception error) {
-                        // Errors from the worker are only written to the console.
+                        // Errors from the worker are written to the console, and the capture
+                        // stops as the Stop button stops it.
                         Console.WriteLine(error.Message);
                         Console.WriteLine(error.StackTrace);
+                        Dispatcher.BeginInvoke(
+                            DispatcherPriority.Send, (Action)(() => {
+                                if (_state == Utility.Cmd.State.RUN) {
+                                    BtnStartStop_Click(null, null);
+                                }
+                            })
+                        );
                     }
                 }).Start();
             } else if (_state == Utility.Cmd.State.RUN) {
@@ -451,10 +459,12 @@ namespace ModemLogger {
                 foreach (MbnApi.IMbnInterface i in interfaces) {
                     // The interface ID is placed inside a quoted WQL literal, so it is escaped
                     // first.
-                    ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\StandardCimv2", "SELECT InterfaceDescription FROM MSFT_NetAdapter WHERE MediaConnectState != 0 AND PnPDeviceID LIKE '%VID_1199&PID_90E5%' AND InterfaceGuid = '" + EscapeWql(i.InterfaceID) + "'");
-                    if (searcher.Get().Count > 0) {
-                        mbnInterface = i;
-                        return mbnInterface;
+                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\StandardCimv2", "SELECT InterfaceDescription FROM MSFT_NetAdapter WHERE MediaConnectState != 0 AND PnPDeviceID LIKE '%VID_1199&PID_90E5%' AND InterfaceGuid = '" + EscapeWql(i.InterfaceID) + "'"))
+                    using (ManagementObjectCollection adapters = searcher.Get()) {
+                        if (adapters.Count > 0) {
+                            mbnInterface = i;
+                            return mbnInterface;
+                        }
                     }
                 }
             } catch (Exception error) {
@@ -497,8 +507,12 @@ namespace ModemLogger {
                 })
             );
 
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\StandardCimv2", "SELECT InterfaceDescription FROM MSFT_NetAdapter WHERE MediaConnectState != 0 AND PnPDeviceID LIKE '%VID_1199&PID_90E5%' AND InterfaceGuid = '" + EscapeWql(newInterface.InterfaceID) + "'");
-            if (searcher.Get().Count > 0) {
+            int adapters;
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\StandardCimv2", "SELECT InterfaceDescription FROM MSFT_NetAdapter WHERE MediaConnectState != 0 AND PnPDeviceID LIKE '%VID_1199&PID_90E5%' AND InterfaceGuid = '" + EscapeWql(newInterface.InterfaceID) + "'"))
+            using (ManagementObjectCollection found = searcher.Get()) {
+                adapters = found.Count;
+            }
+            if (adapters > 0) {
                 Dispatcher.BeginInvoke(
                     DispatcherPriority.Send, (Action)(() => {
                         lblStatus.Content = "EM8695 is detected";

@@ -27,13 +27,16 @@ namespace SyvoVo
                 IMbnInterface[] interfaces = mbnInterface != null ? new[] { mbnInterface } : new MbnInterfaceManager().GetInterfaces();
                 foreach (IMbnInterface candidate in interfaces)
                 {
-                    ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\StandardCimv2",
+                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\StandardCimv2",
                         "SELECT InterfaceDescription FROM MSFT_NetAdapter WHERE MediaConnectState != 0 AND PnPDeviceID LIKE '%" + usbId
-                        + "%' AND InterfaceGuid = '" + candidate.InterfaceID + "'");
-                    if (searcher.Get().Count > 0)
+                        + "%' AND InterfaceGuid = '" + candidate.InterfaceID + "'"))
+                    using (ManagementObjectCollection adapters = searcher.Get())
                     {
-                        objInterface = candidate;
-                        return SyvoVo.ModuleMode.Mbim;
+                        if (adapters.Count > 0)
+                        {
+                            objInterface = candidate;
+                            return SyvoVo.ModuleMode.Mbim;
+                        }
                     }
                 }
             }
@@ -42,9 +45,12 @@ namespace SyvoVo
                 Declaration._logWriter.DebugLog("No MBN interface: " + ex.Message);
             }
 
-            ManagementObjectSearcher rmNet = new ManagementObjectSearcher("SELECT DeviceID FROM Win32_PnPEntity WHERE DeviceID LIKE '%"
-                + Declaration._settings.Hwid.RmNetDeviceId + "%'");
-            return rmNet.Get().Count > 0 ? SyvoVo.ModuleMode.RmNet : SyvoVo.ModuleMode.NoModule;
+            using (ManagementObjectSearcher rmNet = new ManagementObjectSearcher("SELECT DeviceID FROM Win32_PnPEntity WHERE DeviceID LIKE '%"
+                + Declaration._settings.Hwid.RmNetDeviceId + "%'"))
+            using (ManagementObjectCollection devices = rmNet.Get())
+            {
+                return devices.Count > 0 ? SyvoVo.ModuleMode.RmNet : SyvoVo.ModuleMode.NoModule;
+            }
         }
 
         /// <summary>

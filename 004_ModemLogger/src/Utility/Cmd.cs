@@ -27,11 +27,13 @@ namespace ModemLogger.Utility {
         /// The number of the module's DM port, taken from its "(COMn)" name; 0 when there is none.
         /// </summary>
         public static uint getComPort() {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Name FROM Win32_PnPEntity WHERE DeviceID LIKE '%" + DmPortDeviceId + "%'");
-            foreach (ManagementBaseObject device in searcher.Get()) {
-                Match com = Regex.Match(device.GetPropertyValue("Name")?.ToString() ?? string.Empty, @"\(COM(\d+)\)");
-                if (com.Success && uint.TryParse(com.Groups[1].Value, out uint number)) {
-                    return number;
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Name FROM Win32_PnPEntity WHERE DeviceID LIKE '%" + DmPortDeviceId + "%'"))
+            using (ManagementObjectCollection devices = searcher.Get()) {
+                foreach (ManagementBaseObject device in devices) {
+                    Match com = Regex.Match(device.GetPropertyValue("Name")?.ToString() ?? string.Empty, @"\(COM(\d+)\)");
+                    if (com.Success && uint.TryParse(com.Groups[1].Value, out uint number)) {
+                        return number;
+                    }
                 }
             }
             return 0;
